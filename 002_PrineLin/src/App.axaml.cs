@@ -44,7 +44,21 @@ public partial class App : Application
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);
+        // Put in by position, named only where used.
+        var names = new Dictionary<int, string>
+        {
+            [33] = "AppBg", [36] = "PanelBg", [43] = "TextMain", [44] = "TextMuted", [45] = "BorderSoft",
+            [71] = "Warn", [79] = "FontUi", [81] = "FontMono",
+        };
+        var position = 0;
+        foreach (var resource in CreateThemeResources(new Uri("avares://PrineLin/")))
+            if (names.TryGetValue(position++, out var name))
+                Resources[name] = resource;
     }
+
+    /// <summary>The brush resource of that key.</summary>
+    public static IBrush? Ink(string key) =>
+        Current != null && Current.TryGetResource(key, null, out var brush) ? brush as IBrush : null;
 
     public override void OnFrameworkInitializationCompleted()
     {

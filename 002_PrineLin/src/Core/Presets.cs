@@ -49,7 +49,7 @@ public static class Presets
     /// <summary>
     /// Words that mark a version as not stable (beta/preview/alpha and the like); <c>latest_stable</c> skips them.
     /// </summary>
-    static readonly Regex Unstable = new(@"\b(beta|preview|insider|rc\d*|alpha|dev)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    static readonly Regex Unstable = new(@"\b(beta|preview|insider|rc|alpha|dev)\d*\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     /// <param name="optionsOf">the option list of a selector field.</param>
     public static void Press(Preset preset, Values values, Func<Field, IEnumerable<Option>> optionsOf)
