@@ -62,7 +62,7 @@ public partial class MainWindow : Window
         }
         AddBadge(SystemInfo.Drive(SystemInfo.SystemDrive, ru, false));
         ShowTargetBadge();
-        _target.TextChanged += (_, _) => ShowTargetBadge();
+        _target.PropertyChanged += (_, e) => { if (e.Property == TextBox.TextProperty) ShowTargetBadge(); };
 
         foreach (var section in _schema.Sections)
             foreach (var page in section.Pages)
@@ -181,13 +181,13 @@ public partial class MainWindow : Window
         var bands = new EvenRow { Spacing = 6, Margin = new Thickness(0, 4, 0, 0) };
         foreach (var node in page.Operations)
         {
-            var run = new Button { Name = "Run_" + node.Id, Content = Lang.Label(node.Label, node.LabelRu), HorizontalContentAlignment = HorizontalAlignment.Center };
+            var run = new Button { Name = "Run_" + node.Id, Content = Lang.Label(node.Label, node.LabelRu), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
             run.Click += (_, _) => _ = Run(view, node, null, null);
             view.RunButtons.Add(run);
             bands.Children.Add(run);
         }
         view.ResetFields = page.Operations.SelectMany(node => node.Fields).ToList();
-        var reset = new Button { Name = "Reset_" + page.Id, Content = Lang.T("Сбросить"), HorizontalContentAlignment = HorizontalAlignment.Center };
+        var reset = new Button { Name = "Reset_" + page.Id, Content = Lang.T("Сбросить"), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
         reset.Click += (_, _) => values.Reset(view.ResetFields);
         bands.Children.Add(reset);
         view.Bands = bands;

@@ -87,7 +87,7 @@ public sealed class Form
     private Control Text(Field field)
     {
         var box = new TextBox { Name = field.Id };
-        box.TextChanged += (_, _) => Edit(field, box.Text ?? "");
+        box.PropertyChanged += (_, e) => { if (e.Property == TextBox.TextProperty) Edit(field, box.Text ?? ""); };
         Watch(field.Id, () => box.Text = Values.Get(field));
         return box;
     }
@@ -120,7 +120,7 @@ public sealed class Form
         var row = new EvenRow { Name = field.Id, Spacing = 4 };
         foreach (var option in field.Options)
         {
-            var button = new ToggleButton { Content = Shown(option), HorizontalContentAlignment = HorizontalAlignment.Center };
+            var button = new ToggleButton { Content = Shown(option), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
             button.Click += (_, _) =>
             {
                 Edit(field, option.Key);
@@ -180,12 +180,12 @@ public sealed class Form
             var label = Lang.Label(preset.Label, preset.LabelRu);
             if (field.Kind == "profile_buttons")
             {
-                var button = new Button { Content = label, HorizontalContentAlignment = HorizontalAlignment.Center };
+                var button = new Button { Content = label, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
                 button.Click += (_, _) => Press(preset);
                 row.Children.Add(button);
                 continue;
             }
-            var toggle = new ToggleButton { Content = label, HorizontalContentAlignment = HorizontalAlignment.Center };
+            var toggle = new ToggleButton { Content = label, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
             toggle.Click += (_, _) =>
             {
                 Press(preset);
