@@ -84,9 +84,9 @@ public partial class MainWindow : Window
     /// <summary>A line at the end of the log.</summary>
     private void Log(string line)
     {
-        if (!Dispatcher.UIThread.CheckAccess())
+        if (!_log.CheckAccess())
         {
-            Dispatcher.UIThread.Post(() => Log(line));
+            _log.Dispatcher.Post(() => Log(line));
             return;
         }
         _log.Text += line + "\n";
@@ -122,7 +122,7 @@ public partial class MainWindow : Window
     private Control PathRow(bool source)
     {
         var box = source ? _source : _target;
-        var list = new StackPanel { Name = source ? "SourceHistory" : "TargetHistory", Spacing = 2, MinWidth = 520 };
+        var list = new StackPanel { Name = source ? "SourceHistory" : "TargetHistory", Spacing = 2 };
         var flyout = new Flyout { Content = list, Placement = PlacementMode.BottomEdgeAlignedRight };
         var open = new Button { Name = source ? "SourceMenu" : "TargetMenu", Content = "▾", Flyout = flyout, MinWidth = 32, HorizontalContentAlignment = HorizontalAlignment.Center };
         flyout.Opening += (_, _) => FillHistory(list, box, source, flyout);
@@ -139,7 +139,7 @@ public partial class MainWindow : Window
         list.Children.Clear();
         foreach (var entry in _history.Entries(source))
         {
-            var choose = new Button { Content = entry.Path, HorizontalAlignment = HorizontalAlignment.Stretch, Background = Brushes.Transparent };
+            var choose = new Button { Content = entry.Path, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Background = Brushes.Transparent };
             choose.Click += (_, _) => { box.Text = entry.Path; flyout.Hide(); };
             ToolTip.SetTip(choose, Lang.F("Использован {0} раз, последний {1}", entry.Count, entry.LastUsed));
             var pin = new Button { Content = entry.Pinned ? "★" : "☆", Background = Brushes.Transparent };
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
         clear.Click += async (_, _) =>
         {
             flyout.Hide();
-            if (!await AskDialog.YesNo(this, "Очистить историю", "Убрать из обоих списков все пути без ★?", "warn")) return;
+            if (!await AskDialog.YesNo(this, "Очистить историю", "Убрать из обоих списков все пути без ★?")) return;
             Toast.Show(this, Lang.F("В истории осталось: {0}", _history.ClearKeepPins()));
         };
         list.Children.Add(clear);
