@@ -126,7 +126,7 @@ public partial class MainWindow : Window
         var flyout = new Flyout { Content = list, Placement = PlacementMode.BottomEdgeAlignedRight };
         var open = new Button { Name = source ? "SourceMenu" : "TargetMenu", Content = "▾", Flyout = flyout, MinWidth = 32, HorizontalContentAlignment = HorizontalAlignment.Center };
         flyout.Opening += (_, _) => FillHistory(list, box, source, flyout);
-        var caption = new TextBlock { Text = Lang.T(source ? "Откуда" : "Куда"), Width = 70, VerticalAlignment = VerticalAlignment.Center }
+        var caption = new TextBlock { Name = source ? "SourceCaption" : "TargetCaption", Text = Lang.T(source ? "Откуда" : "Куда"), Width = 70, VerticalAlignment = VerticalAlignment.Center }
             .Ink(TextBlock.ForegroundProperty, "TextMuted");
         DockPanel.SetDock(caption, Dock.Left);
         DockPanel.SetDock(open, Dock.Right);
