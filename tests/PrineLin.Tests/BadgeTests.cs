@@ -10,7 +10,7 @@ public class BadgeTests
     [AvaloniaFact]
     public void The_target_badge_follows_the_target_row()
     {
-        var window = new MainWindow();
+        var window = RunTests.Shown();
         var badges = window.Find<WrapPanel>("Badges");
         var count = badges.Children.Count;
         var badge = (Border)badges.Children[^1];

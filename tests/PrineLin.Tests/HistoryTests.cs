@@ -13,13 +13,6 @@ public class HistoryTests
 {
     static readonly string File_ = Path.Combine(Paths.Config, "path_history.json");
 
-    static MainWindow Fresh(string? history = null)
-    {
-        File.Delete(File_);
-        if (history != null) File.WriteAllText(File_, history);
-        return Shown();
-    }
-
     /// <summary>The dropdown's rows as (path, pin, forget, choose) after opening it.</summary>
     static List<(string Path, Button Pin, Button Forget, Button Choose)> Rows(MainWindow window, bool source = true)
     {
@@ -41,7 +34,7 @@ public class HistoryTests
     [AvaloniaFact]
     public void The_first_start_shows_the_default_folders_and_keeps_them()
     {
-        var window = Fresh();
+        var window = Shown();
         Assert.Equal(Paths.Full("input"), window.Find<TextBox>("Source").Text);
         Assert.Equal(Paths.Full("output"), window.Find<TextBox>("Target").Text);
         Assert.Equal([Paths.Full("input")], new PathHistory(File_).Entries(true).Select(entry => entry.Path));
@@ -51,7 +44,7 @@ public class HistoryTests
     [AvaloniaFact]
     public void Runs_list_their_sources_the_more_used_first_and_a_pick_fills_the_row()
     {
-        var window = Fresh();
+        var window = Shown();
         RunFrom(window, "elsewhere");
         RunFrom(window, Paths.Full("input"));
         RunFrom(window, Paths.Full("input"));
@@ -66,7 +59,7 @@ public class HistoryTests
     [AvaloniaFact]
     public void Clearing_keeps_only_the_pinned_once_confirmed()
     {
-        var window = Fresh("""{"sources": ["a", "b"], "targets": ["c"]}""");
+        var window = Shown("""{"sources": ["a", "b"], "targets": ["c"]}""");
         Click(Rows(window)[1].Pin);
         Assert.Equal(["b", "a"], Rows(window).Select(row => row.Path));
 
@@ -89,7 +82,7 @@ public class HistoryTests
     public void A_broken_history_is_set_aside_and_told_in_the_log()
     {
         foreach (var old in Directory.GetFiles(Paths.Config, "path_history.json.broken-*")) File.Delete(old);
-        var window = Fresh("{ not json");
+        var window = Shown("{ not json");
         Assert.Contains("path_history.json испорчен", Log(window));
         Assert.Single(Directory.GetFiles(Paths.Config, "path_history.json.broken-*"));
         Assert.Equal([Paths.Full("input")], new PathHistory(File_).Entries(true).Select(entry => entry.Path));

@@ -25,8 +25,12 @@ public class RunTests
 
     internal static string Log(MainWindow window) => window.Find<SelectableTextBlock>("Log").Text ?? "";
 
-    internal static MainWindow Shown()
+    /// <summary>A shown window, with the history given or none: the rows start at the first entry.</summary>
+    internal static MainWindow Shown(string? history = null)
     {
+        var file = Path.Combine(Paths.Config, "path_history.json");
+        File.Delete(file);
+        if (history != null) File.WriteAllText(file, history);
         var window = new MainWindow();
         window.Show();
         return window;
@@ -153,6 +157,7 @@ public class RunTests
         Assert.Equal([Paths.Door], [launch.Exe]);
         Assert.Equal(["go", Path.Combine(Paths.Session, "go.json"), "", "/a b"], launch.Args);
         Assert.Equal($"{Paths.Door} go {Path.Combine(Paths.Session, "go.json")} \"\" \"/a b\"", launch.CommandLine);
+        Assert.EndsWith($" go {Paths.Short(launch.Args[1])} \"\" \"/a b\"", launch.Shown);
         Assert.Equal("{}", File.ReadAllText(launch.Args[1]));
     }
 
