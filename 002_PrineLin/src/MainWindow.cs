@@ -18,7 +18,6 @@ namespace PrineLin;
 public partial class MainWindow : Window
 {
     private readonly MainWindowViewModel _model = new();
-    private readonly Schema _schema;
     private readonly ValueStore _store;
     private readonly PathHistory _history = new(System.IO.Path.Combine(Paths.Config, "path_history.json"));
     private readonly TextBox _source = new() { Name = "Source" };
@@ -39,8 +38,8 @@ public partial class MainWindow : Window
         this.Ink(BackgroundProperty, "AppBg").Ink(ForegroundProperty, "TextMain").Ink(FontFamilyProperty, "FontUi");
         FontSize = 13;
 
-        _schema = Schema.Load();
-        _store = new ValueStore(_schema.Shared);
+        var schema = Schema.Load();
+        _store = new ValueStore(schema.Shared);
         PathHistory.Told += Log;
         Closed += (_, _) =>
         {
@@ -64,7 +63,7 @@ public partial class MainWindow : Window
         ShowTargetBadge();
         _target.PropertyChanged += (_, e) => { if (e.Property == TextBox.TextProperty) ShowTargetBadge(); };
 
-        foreach (var section in _schema.Sections)
+        foreach (var section in schema.Sections)
             foreach (var page in section.Pages)
             {
                 var view = Build(page);
@@ -73,7 +72,7 @@ public partial class MainWindow : Window
             }
 
         _log.Ink(FontFamilyProperty, "FontMono");
-        _logScroll = new ScrollViewer { Name = "LogScroll", Height = 190, Content = _log };
+        _logScroll = new ScrollViewer { Height = 190, Content = _log };
         var top = new StackPanel { Spacing = 6, Margin = new Thickness(10, 8), Children = { _badges, PathRow(true), PathRow(false) } };
         var bottom = new Border { BorderThickness = new Thickness(0, 1, 0, 0), Child = _logScroll }.Ink(Border.BorderBrushProperty, "BorderSoft");
         DockPanel.SetDock(top, Dock.Top);
@@ -122,7 +121,7 @@ public partial class MainWindow : Window
     private Control PathRow(bool source)
     {
         var box = source ? _source : _target;
-        var list = new StackPanel { Name = source ? "SourceHistory" : "TargetHistory", Spacing = 2 };
+        var list = new StackPanel { Spacing = 2 };
         var flyout = new Flyout { Content = list, Placement = PlacementMode.BottomEdgeAlignedRight };
         var open = new Button { Name = source ? "SourceMenu" : "TargetMenu", Content = "▾", Flyout = flyout, MinWidth = 32, HorizontalContentAlignment = HorizontalAlignment.Center };
         flyout.Opening += (_, _) => FillHistory(list, box, source, flyout);
@@ -233,7 +232,8 @@ public partial class MainWindow : Window
         {
             Running(false);
         }
-        var said = code == 0 ? Lang.F("{0}: готово", Lang.Label(node.Label, node.LabelRu)) : Lang.F("{0}: ошибка, код {1}", Lang.Label(node.Label, node.LabelRu), code);
+        var name = Lang.Label(node.Label, node.LabelRu);
+        var said = code == 0 ? Lang.F("{0}: готово", name) : Lang.F("{0}: ошибка, код {1}", name, code);
         Log(said);
         Toast.Show(this, said);
     }
