@@ -90,6 +90,8 @@ public class ValuesTests
         Assert.Equal("""{"mode":2,"items":["y","z"],"count":2,"on":true,"name":"hi"}""", JsonNode.Parse(values.ForDoor(node))!.ToJsonString());
         values.Set(Count, "many");
         Assert.Equal("many", JsonNode.Parse(values.ForDoor(node))!["count"]!.GetValue<string>());
+        values.Set(Count, "NaN");
+        Assert.Equal("NaN", JsonNode.Parse(values.ForDoor(node))!["count"]!.GetValue<string>());
 
         // One row alone, and its log line.
         Assert.Equal("""["q"]""", JsonNode.Parse(values.ForDoor(node, "items", "q"))!["items"]!.ToJsonString());

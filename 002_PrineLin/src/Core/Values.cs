@@ -252,9 +252,11 @@ public sealed class Values
         // An unchanged field keeps the default's JSON type, e.g. 3 stays a number rather than "3".
         if (!IsChanged(field))
         {
-            // Untouched: the schema's default as collected, native type intact.
+            // Untouched: the schema's default as collected, native type intact; a list default that
+            // is not an array counts as no picks and goes out as an empty array below.
             var fallback = field.DefaultInUse;
-            if (fallback.ValueKind != JsonValueKind.Undefined && fallback.ValueKind != JsonValueKind.Null)
+            if (fallback.ValueKind != JsonValueKind.Undefined && fallback.ValueKind != JsonValueKind.Null
+                && (!IsList(field) || fallback.ValueKind == JsonValueKind.Array))
                 return JsonNode.Parse(fallback.GetRawText());
         }
 
@@ -273,8 +275,8 @@ public sealed class Values
 
     private static JsonNode? Number(string text)
     {
-        // Unparsable text is sent as a string.
-        if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
+        // Unparsable or non-finite text (NaN, Infinity, 1e400) is sent as a string, which JSON can hold.
+        if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) || !double.IsFinite(value))
             return JsonValue.Create(text);
         // Whole numbers below 1e15 go out as integers, e.g. "2.0" becomes 2 and "2.5" stays 2.5.
         return value == Math.Floor(value) && Math.Abs(value) < 1e15 ? JsonValue.Create((long)value) : JsonValue.Create(value);
