@@ -92,19 +92,19 @@ public static class SystemInfo
         string version = Said(Reg(bios, "SystemVersion"));
         string boardMaker = Said(Reg(bios, "BaseBoardManufacturer"));
         string board = Said(Reg(bios, "BaseBoardProduct"));
-        string bios_ = Said(Reg(bios, "BIOSVersion"));
+        string biosVersion = Said(Reg(bios, "BIOSVersion"));
         string date = Said(Reg(bios, "BIOSReleaseDate"));
         string vendor = Said(Reg(bios, "BIOSVendor"));
         // A Lenovo ThinkBook tells its line in SystemVersion, where SystemProductName only repeats the maker.
         string line = Maker(maker) == "Lenovo" && version.Length > 0 ? version : product;
-        string clientfing = line.Length > 0 ? line : board;
+        string model = line.Length > 0 ? line : board;
         // When the model line came from the system slots, the system maker names it. Otherwise the
         // board maker does, when it said anything.
-        string man = Maker(line.Length > 0 && maker.Length > 0 ? maker : boardMaker.Length > 0 ? boardMaker : maker);
+        string shortMaker = Maker(line.Length > 0 && maker.Length > 0 ? maker : boardMaker.Length > 0 ? boardMaker : maker);
         // With neither a model line nor a board name there is nothing to show.
-        if (clientfing.Length == 0) return null;
+        if (model.Length == 0) return null;
         // The maker once, in the same form the other places name it.
-        string name = man.Length > 0 && !clientfing.StartsWith(man, StringComparison.OrdinalIgnoreCase) ? man + " " + clientfing : clientfing;
+        string name = shortMaker.Length > 0 && !model.StartsWith(shortMaker, StringComparison.OrdinalIgnoreCase) ? shortMaker + " " + model : model;
         var tip = new List<string> { ru ? "Компьютер" : "The computer" };
         Add("Модель", "Model", [maker, product]);
         // The name, family and board lines appear only when they add something the model line does
@@ -112,7 +112,7 @@ public static class SystemInfo
         if (version.Length > 0 && version != product) Add("Название", "Name", [version]);
         if (family.Length > 0 && family != product && family != version) Add("Семейство", "Family", [family]);
         if (board != product) Add("Плата", "Board", [boardMaker, board]);
-        Add("BIOS", "BIOS", [vendor, bios_, date.Length > 0 ? (ru ? "от " : "of ") + Date(date) : ""]);
+        Add("BIOS", "BIOS", [vendor, biosVersion, date.Length > 0 ? (ru ? "от " : "of ") + Date(date) : ""]);
         return new Badge(name, string.Join("\n", tip));
 
         void Add(string ruName, string enName, string[] parts)
@@ -141,10 +141,10 @@ public static class SystemInfo
         if (name.Length == 0) return null;
         // "12th Gen Intel(R) Core(TM) i7-12700H" becomes "12th Gen Intel Core i7-12700H". "AMD
         // Ryzen 7 5800X 8-Core Processor" becomes "AMD Ryzen 7 5800X".
-        string pseudo = Regex.Replace(Bare(name), @"\s+CPU\b|\s*@\s*[\d.]+\s*GHz|\s+\d+-Core Processor|\s+Processor\b|\s+with Radeon.*$", "", RegexOptions.IgnoreCase);
+        string shortName = Regex.Replace(Bare(name), @"\s+CPU\b|\s*@\s*[\d.]+\s*GHz|\s+\d+-Core Processor|\s+Processor\b|\s+with Radeon.*$", "", RegexOptions.IgnoreCase);
         // This counts logical processors visible to this process, not physical cores.
         int threads = Environment.ProcessorCount;
-        return new Badge(Squeeze(pseudo), ru
+        return new Badge(Squeeze(shortName), ru
             ? $"Процессор\n{name}\nЛогических процессоров: {threads}"
             : $"The processor\n{name}\nLogical processors: {threads}");
     }
@@ -256,16 +256,16 @@ public static class SystemInfo
             var drive = new DriveInfo(root);
             // A drive that is not ready has no size or label to read.
             if (!drive.IsReady) return null;
-            string U = ru ? "ГБ" : "GB";
+            string unit = ru ? "ГБ" : "GB";
             string letter = drive.Name.TrimEnd('\\'), free = Gb(drive.AvailableFreeSpace), total = Gb(drive.TotalSize);
             string label = downloads
                 ? ru ? "Диск назначения" : "The drive of the target"
                 : ru ? "Системный диск" : "The system drive";
             string volume = drive.VolumeLabel is { Length: > 0 } v ? " «" + v + "»" : "";
             // The last argument flags the drive when less than 10 GB (10737418240 bytes) is free.
-            return new Badge(ru ? $"{letter} свободно {free} из {total} {U}" : $"{letter} {free} of {total} {U} free",
-                ru ? $"{label} ({letter}){volume}\nВсего: {total} {U}\nСвободно: {free} {U}\nФайловая система: {drive.DriveFormat}"
-                   : $"{label} ({letter}){volume}\nSize: {total} {U}\nFree: {free} {U}\nFile system: {drive.DriveFormat}", drive.AvailableFreeSpace < 10L << 30);
+            return new Badge(ru ? $"{letter} свободно {free} из {total} {unit}" : $"{letter} {free} of {total} {unit} free",
+                ru ? $"{label} ({letter}){volume}\nВсего: {total} {unit}\nСвободно: {free} {unit}\nФайловая система: {drive.DriveFormat}"
+                   : $"{label} ({letter}){volume}\nSize: {total} {unit}\nFree: {free} {unit}\nFile system: {drive.DriveFormat}", drive.AvailableFreeSpace < 10L << 30);
         }
         catch { return null; }
     }
