@@ -32,7 +32,7 @@ public static class Presets
                 var paths = marker.EnumerateArray().Select(FieldKinds.Text).ToHashSet();
                 // Order and blank lines are ignored: "a\nb" and "b\n\na" match the array
                 // ["a","b"].
-                if (paths.SetEquals(live.Split('\n', StringSplitOptions.RemoveEmptyEntries))) continue;
+                if (paths.SetEquals(live.Split(Values.ListSeparator, StringSplitOptions.RemoveEmptyEntries))) continue;
             }
             else if (live == FieldKinds.Text(marker))
             {
@@ -91,7 +91,7 @@ public static class Presets
                 _ => Enumerable.Empty<Option>(),
             };
             // Picks are stored as keys joined by newline, the same form IsActive splits.
-            values.Set(field, string.Join('\n', chosen.Select(option => option.Key)));
+            values.Set(field, string.Join(Values.ListSeparator, chosen.Select(option => option.Key)));
         }
     }
 
@@ -133,6 +133,6 @@ public static class Presets
     {
         var picked = options.Where(option => !option.Header).Select(option => option.Key).ToHashSet();
         // Carried keys missing from the options are dropped; carried order is kept.
-        values.Choose(field, string.Join('\n', carried.Where(picked.Contains)));
+        values.Choose(field, string.Join(Values.ListSeparator, carried.Where(picked.Contains)));
     }
 }
