@@ -43,7 +43,7 @@ public sealed class AskDialog : Window
             };
         }
         Icon = owner.Icon;
-        Ui.Ink(Ui.Ink(Ui.Ink(this, BackgroundProperty, "AppBg"), ForegroundProperty, "TextMain"), FontFamilyProperty, "FontUi");
+        this.Ink(BackgroundProperty, "AppBg").Ink(ForegroundProperty, "TextMain").Ink(FontFamilyProperty, "FontUi");
         FontSize = 13;
         // Mirrors the owner's "vault" class so styles keyed on it apply inside the dialog too.
         Classes.Set("vault", owner.Classes.Contains("vault"));
@@ -120,11 +120,8 @@ public sealed class AskDialog : Window
 
         // Focus moves to the first button once the window is open. In a yes/no dialog that is
         // Cancel, so a stray Enter does not confirm.
-        Opened += delegate (object? _, EventArgs __)
-        {
-            first.Focus();
-        };
-        Content = Ui.Ink(Ui.Ink(new Border
+        Opened += (_, _) => first.Focus();
+        Content = new Border
         {
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(8),
@@ -139,7 +136,7 @@ public sealed class AskDialog : Window
                     row,
                 },
             },
-        }, Border.BackgroundProperty, "PanelBg"), Border.BorderBrushProperty, "BorderSoft");
+        }.Ink(Border.BackgroundProperty, "PanelBg").Ink(Border.BorderBrushProperty, "BorderSoft");
     }
 
     public static Task<bool> YesNo(Window owner, string title, string message, string tone = "")
@@ -147,9 +144,6 @@ public sealed class AskDialog : Window
     public static Task Ok(Window owner, string title, string message)
         => Show(owner, title, message, false, "");
 
-    static async Task<bool> Show(Window owner, string title, string message, bool yesNo, string tone)
-    {
-        var dialog = new AskDialog(owner, title, message, yesNo, tone);
-        return await dialog.ShowDialog<bool>(owner);
-    }
+    static Task<bool> Show(Window owner, string title, string message, bool yesNo, string tone)
+        => new AskDialog(owner, title, message, yesNo, tone).ShowDialog<bool>(owner);
 }

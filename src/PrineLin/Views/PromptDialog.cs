@@ -85,10 +85,9 @@ public sealed class PromptDialog : Window
         };
         // Focus is given to the field after opening, once the window is able to receive it.
         Opened += (_, _) => box.Focus();
-        var backdrop = new Border { BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Margin = new Thickness(10), Padding = new Thickness(18, 15), Child = panel }
+        Content = new Border { BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Margin = new Thickness(10), Padding = new Thickness(18, 15), Child = panel }
             .Ink(Border.BackgroundProperty, "PanelBg")
             .Ink(Border.BorderBrushProperty, "BorderSoft");
-        Content = backdrop;
     }
 
     /// <summary>
