@@ -65,20 +65,20 @@ public sealed class PathHistory(string file)
             }
             // The text is parsed a second time here; a parse error goes to the catch below like
             // any other bad shape.
-            if (JsonNode.Parse(text) is not JsonObject memory)
+            if (JsonNode.Parse(text) is not JsonObject table)
                 throw new JsonException("neither a list nor a table");
             // The singular keys are read when the plural ones are absent.
-            result["sources"] = Normalize(memory["sources"] ?? memory["source"]);
-            result["targets"] = Normalize(memory["targets"] ?? memory["target"]);
+            result["sources"] = Normalize(table["sources"] ?? table["source"]);
+            result["targets"] = Normalize(table["targets"] ?? table["target"]);
             return result;
         }
         catch (Exception exception)
         {
             // The timestamp in the name keeps an earlier set-aside copy from being overwritten.
-            var set = $"{file}.broken-{DateTime.Now:yyyyMMdd-HHmmss}";
+            var aside = $"{file}.broken-{DateTime.Now:yyyyMMdd-HHmmss}";
             // If the broken file cannot be moved, null stops any save from writing over it.
-            try { File.Move(file, set); } catch { return null; }
-            Told?.Invoke(Lang.F("[окно] {0} испорчен ({1}); отложен как {2}, история начата с чистого", Path.GetFileName(file), exception.Message, Path.GetFileName(set)));
+            try { File.Move(file, aside); } catch { return null; }
+            Told?.Invoke(Lang.F("[окно] {0} испорчен ({1}); отложен как {2}, история начата с чистого", Path.GetFileName(file), exception.Message, Path.GetFileName(aside)));
             return Empty();
         }
     }
